@@ -1,0 +1,49 @@
+namespace IxmeZo.Seltaro.QtCreator {
+    public class ARES : BaseAtom {
+        private uint width;
+        private uint height;
+
+        public ARES() {
+            name = "ARES";
+            baseLength = 112; //fixed
+        }
+
+        public uint CompressionId { get; set; }
+
+        public void SetDimensions(uint w, uint h) {
+            width = w;
+            height = h;
+        }
+
+        public override long DoOutputBasicFixedPart(long location) {
+            uint interlaced, height2, numPreviews;
+            uint compressionId = CompressionId;
+            switch (compressionId) {
+                case 1241:
+                case 1242:
+                case 1243:
+                    interlaced = 0;
+                    height2 = height / 2;
+                    numPreviews = 4;
+                    break;
+                default:
+                    interlaced = 1;
+                    height2 = height;
+                    numPreviews = 6;
+                    break;
+            }
+            OutputString(location, "ARES");
+            OutputString(location + 4, "0001");
+            OutputLong(location + 8, CompressionId);
+            OutputLong(location + 12, width);
+            OutputLong(location + 16, height2);
+            OutputLong(location + 20, interlaced > 0 ? 1 : 2);
+            OutputLong(location + 24, 0);
+            OutputLong(location + 28, numPreviews);
+            for (int i = 0; i < 80; i++) {
+                OutputOne(location + 32 + i, 0);
+            }
+            return baseLength;
+        }
+    }
+}

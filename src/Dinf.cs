@@ -1,0 +1,8 @@
+namespace IxmeZo.Seltaro.QtCreator {
+    public class Dinf : ContainerBaseAtom {
+        public Dinf() {
+            baseLevel = 5;
+            name = "dinf";
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace IxmeZo.Seltaro.QtCreator
+{
+    public class TestClass
+    {
+        public TestClass()
+        {
+        }
+    }
+}
