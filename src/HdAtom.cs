@@ -54,5 +54,20 @@ namespace IxmeZo.Seltaro.QtCreator
         {
             trackId = v1;
         }
+
+        protected void OutputTimes(long location)
+        {
+            OutputOne(location, version);
+            OutputThree(location + 1, flags);
+            OutputLong(location + 4, creationTime);
+            OutputLong(location + 8, modificationTime);
+        }
+
+        protected void OutputMatrix(long location)
+        {
+            OutputLong(location, 0x00010000);
+            OutputLong(location + 16, 0x00010000);
+            OutputLong(location + 32, 0x40000000);
+        }
     }
 }

@@ -5,6 +5,7 @@ namespace IxmeZo.Seltaro.QtCreator {
     public enum SampleDependency {
         EarlierDisplyTimesAllowed = 0x40,
         DoesNotDependOnOthers = 0x20,
+        IsKey = DoesNotDependOnOthers,
         DependsOnOthers = 0x10,
         IsNotDependedOnByOthers = 0x08,
         IsDependedOnByOthers = 0x04,

@@ -1,0 +1,8 @@
+namespace IxmeZo.Seltaro.QtCreator {
+    public class Tapt : ContainerBaseAtom {
+        public Tapt() {
+            baseLevel = 3;
+            name = "tapt";
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace IxmeZo.Seltaro.QtCreator {
+    public class UdtaAtom : ContainerBaseAtom {
+        public UdtaAtom() {
+            baseLevel = 2;
+            name = "udta";
+        }
+    }
+}
