@@ -249,7 +249,7 @@ namespace IxmeZo.Seltaro.QtCreator
             RecordOffset = (UInt32) BitConverter.ToUInt32(buffer, 48);
         }
 
-        private UInt32 FirstSampleOffset(UInt32 fields)
+        protected UInt32 FirstSampleOffset(UInt32 fields)
         {
             UInt32 r;
 
