@@ -277,7 +277,7 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public bool IsInterlaced()
         {
-            if (formatType == VideoType.unknown)
+            if (formatType == VideoType.Unknown)
                 return false;
 
             return (IsProgressive() ? false : true);
@@ -291,7 +291,7 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public bool IsPAL()
         {
-            if (formatType == VideoType.unknown)
+            if (formatType == VideoType.Unknown)
                 return false;
 
             return (IsNTSC() ? false : true);
