@@ -1253,7 +1253,6 @@ namespace IxmeZo.Seltaro.QtCreator
                 result += temp;
                 j = (int)(col + 1);
             }
-            result += temp;
 
             if (dropFrame)
             {
