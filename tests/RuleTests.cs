@@ -1,0 +1,90 @@
+using IxmeZo.Seltaro.QtCreator;
+using Xunit;
+
+namespace QtCreator.Tests
+{
+    // The timing and timecode rules the jobs rest on
+    public class RuleTests
+    {
+        private static TrackDescription Track(VideoType format)
+        {
+            TrackDescription t = new TimecodeTrackDescription("clip\\tc", null);
+            t.formatType = format;
+            t.SetMinMediaIn(10);
+            t.SetMediaIn(20);
+            t.SetMediaOut(220);
+            return t;
+        }
+
+        [Fact]
+        public void MediaInAndOutAreFieldsWhenInterlacedAndFramesWhenProgressive()
+        {
+            TrackDescription interlaced = Track(VideoType.PAL);
+            Assert.Equal(new uint[] { 5, 105, 10000 },
+                new[] { interlaced.GetMediaInFrames(), interlaced.GetMediaOutFrames(), interlaced.GetDurationShifted() });
+            TrackDescription progressive = Track(VideoType.NTSCProgressive);
+            Assert.Equal(new uint[] { 10, 210, 20000 },
+                new[] { progressive.GetMediaInFrames(), progressive.GetMediaOutFrames(), progressive.GetDurationShifted() });
+        }
+
+        [Fact]
+        public void WhileRecordingTheMediaOutLosesTheMargin()
+        {
+            TrackDescription t = Track(VideoType.PAL);
+            t.inProgress = true;
+            t.marginFrames = 100;
+            Assert.Equal(5u, t.GetMediaOutFrames());
+            t.marginFrames = 106;
+            Assert.Equal(0u, t.GetMediaOutFrames());
+        }
+
+        [Fact]
+        public void TheMediaOutStopsAtTheLastFrameOfTheIndex()
+        {
+            using (Clip clip = new Clip())
+            {
+                clip.Index("a.idx", MediaType.AUDIO_PCM16_MEDIA, 8);
+                TrackDescription a = new AudioTrackDescription(System.IO.Path.Combine(clip.Folder, "a.pcm"), "a.idx", false);
+                MovieDescription md = new MovieDescription(clip.MoviePath);
+                md.SetMovieFormat(false, false, 2500);
+                md.SetMarginMovieFrames(2);
+                a.SetMediaType("Pcm16");
+                a.SetMediaOut(40);
+                md.AddTrack(a);
+                a.CreateStbl();
+                a.CloseFile();
+                Assert.Equal(4u, a.GetMediaOutFrames());
+            }
+        }
+
+        [Fact]
+        public void TimecodeCountsFramesSinceMidnight()
+        {
+            GvTimecode tc = new GvTimecode(0x01020304);
+            tc.SetFrameRate(2500);
+            Assert.Equal((3723u * 25) + 4, tc.GetQtTimecodeValue());
+        }
+
+        [Fact]
+        public void DropFrameTimecodeSkipsTwoFrameNumbersAMinuteButEveryTenth()
+        {
+            GvTimecode hour = new GvTimecode(0x21000000);
+            hour.SetFrameRate(2997);
+            Assert.Equal(107892u, hour.GetQtTimecodeValue());
+            GvTimecode tenth = new GvTimecode(0x200A0000);
+            tenth.SetFrameRate(2997);
+            Assert.Equal(17982u, tenth.GetQtTimecodeValue());
+        }
+
+        [Fact]
+        public void ProgressiveFramesAboveThirtyCountFramePairs()
+        {
+            GvTimecode tc = new GvTimecode(0x0000010A);
+            tc.SetFrameRate(5994);
+            tc.SetProgressive(true);
+            Assert.Equal(80u, tc.GetQtTimecodeValue());
+            tc.SetProgressive(false);
+            Assert.Equal(70u, tc.GetQtTimecodeValue());
+        }
+    }
+}
