@@ -907,7 +907,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                                     }
 
                                                     videoTrackDescription.SetMediaType("mpeg");
-                                                    videoTrackDescription.SetAspectRatio(ndAspectRatio[0].InnerText);
+                                                    videoTrackDescription.SetAspectRatioV2(ndAspectRatio[0].InnerText);
                                                     videoTrackDescription.SetCompressionType(ndMpegCompressionType[0].InnerText);
                                                     videoTrackDescription.SetChroma(ndMpegChromaFormat[0].InnerText);
                                                     videoTrackDescription.SetGopStructure(ndGopStructure[0].InnerText);

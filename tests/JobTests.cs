@@ -79,6 +79,33 @@ namespace QtCreator.Tests
             }
         }
 
+        [Theory]
+        [InlineData("true", 118u, 81u)]
+        [InlineData("false", 59u, 54u)]
+        public void AuroraImxAspectSetsThePixelAspect(string aspect, uint hSpacing, uint vSpacing)
+        {
+            using (Clip clip = new Clip())
+            {
+                clip.Index("v.idx", MediaType.MPEG_VID_625_MEDIA, 40, VioFrameRate.VIO_FR_25, 4,
+                    Enumerable.Range(0, 20).Select(i => Frame(i * 250000L, 250000)).ToArray());
+                string xml = "<Asset xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'><Movie>"
+                    + "<DatasetName>Set</DatasetName><GroupName>Group</GroupName>" + Clip.Marks(40)
+                    + "<Track xsi:type='VideoTrack'><MediaSegment xsi:type='VideoSegment'><Name>v.m2v</Name><TrackIndex>v.idx</TrackIndex>"
+                    + "<MediaIn>0</MediaIn><MediaOut>40</MediaOut><Format>Format625</Format><Aspect>" + aspect + "</Aspect>"
+                    + "<VideoCompressionType>Imx50</VideoCompressionType><MpegCompressionType>Imx50</MpegCompressionType>"
+                    + "<MpegChroma>422</MpegChroma><MpegGOPEnd>GopClosedEnd</MpegGOPEnd><MpegPixType>Frame</MpegPixType>"
+                    + "<MpegIPixPerGop>1</MpegIPixPerGop><MpegPPixPerIPix>0</MpegPPixPerIPix><MpegBPixPerIPPix>0</MpegBPixPerIPPix>"
+                    + "<SampleSize>50000000</SampleSize></MediaSegment></Track></Movie></Asset>";
+
+                XmlToQt.Instance.AuroraCreateQtMovieFromXmlString(clip.Folder, xml);
+
+                Mov mov = new Mov(clip.MoviePath);
+                Assert.Equal(new[] { "mx5p" }, mov.Formats());
+                int pasp = mov.Text(0, mov.Data.Length).IndexOf("pasp") + 4;
+                Assert.Equal(new[] { hSpacing, vSpacing }, new[] { mov.U32(pasp), mov.U32(pasp + 4) });
+            }
+        }
+
         [Fact]
         public void UnsupportedMediaReachesTheCallerWithNoMovie()
         {
