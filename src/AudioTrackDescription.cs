@@ -218,7 +218,7 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public override void OutputFrame(UInt32 frameNumber, ref Int64 location)
         {
-            UInt32 sample = frameNumber * (48000 * timeShift / frameRate);
+            UInt32 sample = (UInt32)((UInt64)frameNumber * 48000 * timeShift / frameRate);
             UInt32 chunk = stscAtom.GetChunkFromSample(sample);
             if (currentChunk < chunk)
             {

@@ -175,7 +175,16 @@ namespace IxmeZo.Seltaro.QtCreator
             {
                 long extentOfPreMdatAtoms = 0xfffffff9;
 
-                extentOfPreMdatAtoms = DoOutputTrackMedia();
+                try
+                {
+                    extentOfPreMdatAtoms = DoOutputTrackMedia();
+                }
+                catch
+                {
+                    movieStream.Close();
+                    movieStream = null;
+                    throw;
+                }
 
                 if (extentOfPreMdatAtoms > 0xfffffff8)
                 {
@@ -192,9 +201,11 @@ namespace IxmeZo.Seltaro.QtCreator
             }
            
 
+            bool locked = false;
             try
             {
                 movieStream.Lock(0, 4);
+                locked = true;
                 movieHeader.DoOutput(fileOffset);
 
                 movieHeader.WriteBuffer();
@@ -217,7 +228,8 @@ namespace IxmeZo.Seltaro.QtCreator
             {
                 if (movieStream != null)
                 {
-                    movieStream.Unlock(0, 4);
+                    if (locked)
+                        movieStream.Unlock(0, 4);
                     movieStream.Close();
                     movieStream = null;
                 }
@@ -280,33 +292,37 @@ namespace IxmeZo.Seltaro.QtCreator
 
             long pos = dataFilePosition;
 
-            for (long i = 0; i < GetTrackCount(); i++)
-            {
-                TrackDescription t = md.trackList[(int)i];
-
-                uint trakFrames = t.GetActualMediaDuration();
-                if (trakFrames > maxTotalFrames)
-                    maxTotalFrames = trakFrames;
-
-                
-                    t.OpenMediaFile(movieStream);
-                
-            }
-
-            for (uint f = 0; f < maxTotalFrames; f++)
+            try
             {
                 for (long i = 0; i < GetTrackCount(); i++)
                 {
                     TrackDescription t = md.trackList[(int)i];
-                    t.OutputFrame(f, ref pos);
+
+                    uint trakFrames = t.GetActualMediaDuration();
+                    if (trakFrames > maxTotalFrames)
+                        maxTotalFrames = trakFrames;
+
+                    
+                        t.OpenMediaFile(movieStream);
+                    
+                }
+
+                for (uint f = 0; f < maxTotalFrames; f++)
+                {
+                    for (long i = 0; i < GetTrackCount(); i++)
+                    {
+                        TrackDescription t = md.trackList[(int)i];
+                        t.OutputFrame(f, ref pos);
+                    }
                 }
             }
-
-
-            for (long i = 0; i < GetTrackCount(); i++)
+            finally
             {
-                TrackDescription t = md.trackList[(int)i];
-                t.CloseMediaFile();
+                for (long i = 0; i < GetTrackCount(); i++)
+                {
+                    TrackDescription t = md.trackList[(int)i];
+                    t.CloseMediaFile();
+                }
             }
 
             return pos;

@@ -102,14 +102,11 @@ namespace IxmeZo.Seltaro.QtCreator
 						chunkNum++;
 					}
 				}
-				else
-				{
-					chunkSize = GetChunkSize(k);
-					currentSampleNumber += chunkSize;
-					if(sampleNumber < currentSampleNumber)
-						return chunkNum;
-					chunkNum++;
-				}
+				chunkSize = GetChunkSize(k);
+				currentSampleNumber += chunkSize;
+				if(sampleNumber < currentSampleNumber)
+					return chunkNum;
+				chunkNum++;
 			}
 
 			// At this point we are extrapolating, read the last chunk size and avoid all the table lookups

@@ -278,7 +278,8 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public virtual void CloseMediaFile()
         {
-            trackStream.Close();
+            if (trackStream != null)
+                trackStream.Close();
             trackStream = null;
         }
     }

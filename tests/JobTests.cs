@@ -322,6 +322,25 @@ namespace QtCreator.Tests
             }
         }
 
+        // Writes a self-contained movie of these tracks, each with its media type and media out set
+        private static Mov SelfContained(Clip clip, bool ntsc, bool progressive, uint rate, uint markOut, params TrackDescription[] tracks)
+        {
+            MovieDescription md = new MovieDescription(clip.MoviePath);
+            md.SetMovieFormat(ntsc, progressive, rate);
+            md.MakeStream();
+            md.SetInProgress(false);
+            md.SetMarkIn(0);
+            md.SetMarkOut(markOut);
+            foreach (TrackDescription t in tracks)
+                md.AddTrack(t);
+            md.FinalPostProcess();
+            MakeMovie1 movie = new MakeMovie1(md);
+            movie.BuildMovie();
+            movie.DoOut();
+            md.CloseFiles();
+            return new Mov(clip.MoviePath);
+        }
+
         [Fact]
         public void SelfContainedMovieCopiesTheMediaIntoItsMdat()
         {
@@ -331,33 +350,38 @@ namespace QtCreator.Tests
                 byte[] video = clip.Media("v.dv", 4 * 144000);
                 clip.Index("a.idx", MediaType.AUDIO_PCM16_MEDIA, 8);
                 byte[] audio = clip.Media("a.pcm", 4 * 1920 * 2);
-                MovieDescription md = new MovieDescription(clip.MoviePath);
-                md.SetMovieFormat(false, false, 2500);
-                md.MakeStream();
-                md.SetInProgress(false);
-                md.SetMarkIn(0);
-                md.SetMarkOut(8);
                 TrackDescription v = new VideoTrackDescriptionFixedSize(Path.Combine(clip.Folder, "v.dv"), "v.idx", false);
                 v.SetMediaType("dv25");
                 TrackDescription a = new AudioTrackDescription(Path.Combine(clip.Folder, "a.pcm"), "a.idx", false);
                 a.SetMediaType("Pcm16");
-                foreach (TrackDescription t in new[] { v, a })
-                {
-                    t.SetMediaOut(8);
-                    md.AddTrack(t);
-                }
-                md.FinalPostProcess();
-                MakeMovie1 movie = new MakeMovie1(md);
-                movie.BuildMovie();
-                movie.DoOut();
-                md.CloseFiles();
+                v.SetMediaOut(8);
+                a.SetMediaOut(8);
 
-                Mov mov = new Mov(clip.MoviePath);
+                Mov mov = SelfContained(clip, false, false, 2500, 8, v, a);
+
                 long mdat = mov.All("mdat").Single();
                 Assert.Equal(0, mdat % (512 * 1024));
                 long[] co64 = mov.All("moov/trak/mdia/minf/stbl/co64");
                 Assert.Equal(new[] { mdat, mdat + video.Length }, co64.Select(p => (long)mov.U32(p + 8) << 32 | mov.U32(p + 12)));
                 Assert.Equal(video.Concat(audio), mov.Data.Skip((int)mdat));
+            }
+        }
+
+        [Fact]
+        public void SelfContainedAudioAtAFractionalRateCopiesEveryChunk()
+        {
+            using (Clip clip = new Clip())
+            {
+                // 1147 frames at 59.94 are 918518 samples: seven chunks of 131072 and a short eighth
+                clip.Index("a.idx", MediaType.AUDIO_PCM16_MEDIA, 4000, VioFrameRate.VIO_FR_60M);
+                byte[] audio = clip.Media("a.pcm", 918518 * 2);
+                TrackDescription a = new AudioTrackDescription(Path.Combine(clip.Folder, "a.pcm"), "a.idx", false);
+                a.SetMediaType("Pcm16");
+                a.SetMediaOut(1147);
+
+                Mov mov = SelfContained(clip, true, true, 5994, 1147, a);
+
+                Assert.Equal(audio, mov.Data.Skip((int)mov.All("mdat").Single()));
             }
         }
     }

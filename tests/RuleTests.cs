@@ -1,3 +1,4 @@
+using System.Linq;
 using IxmeZo.Seltaro.QtCreator;
 using Xunit;
 
@@ -36,6 +37,16 @@ namespace QtCreator.Tests
             Assert.Equal(5u, t.GetMediaOutFrames());
             t.marginFrames = 106;
             Assert.Equal(0u, t.GetMediaOutFrames());
+        }
+
+        [Fact]
+        public void EachStscEntrySetsTheSizeOfItsOwnChunks()
+        {
+            Stsc stsc = new Stsc();
+            stsc.AddValues(1, 10, 1); // chunks 0 and 1 hold 10 samples each
+            stsc.AddValues(3, 5, 1);  // chunks 2 to 4, 5 each
+            stsc.AddValues(6, 2, 1);
+            Assert.Equal(new uint[] { 1, 2, 4, 5 }, new uint[] { 19, 20, 34, 35 }.Select(stsc.GetChunkFromSample));
         }
 
         [Fact]
