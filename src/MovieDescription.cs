@@ -213,6 +213,9 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public uint GetDuration()
         {
+            if (GetMarkOutFrames() < GetMarkInFrames())
+                return 0;
+
             return GetMarkOutFrames() - GetMarkInFrames();
         }
 
@@ -302,12 +305,11 @@ namespace IxmeZo.Seltaro.QtCreator
             if (v1 == 0)
                 return;
 
-            // fix frames rate to movie time space by dividing by timeShift (units)
-            frameRate /= this.timeShift;
+            // scale the frame rate from the old time units (timeShift) to the new ones, multiplying first
+            // so that a fractional rate keeps its fraction
+            frameRate = (uint)((ulong)frameRate * v1 / this.timeShift);
             //now add the new time space
             timeShift = v1;
-            //and scale frame rate back up
-            frameRate *= timeShift;
         }
 
         public uint GetTimeUnits()

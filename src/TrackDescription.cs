@@ -83,9 +83,8 @@ namespace IxmeZo.Seltaro.QtCreator
             if (v1 == 0)
                 return;
 
-            frameRate /= timeShift;
+            frameRate = (uint)((ulong)frameRate * v1 / timeShift);
             timeShift = v1;
-            frameRate *= timeShift;
         }
 
         public void SetMediaIn(uint v1)

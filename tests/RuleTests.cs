@@ -37,6 +37,21 @@ namespace QtCreator.Tests
             Assert.Equal(5u, t.GetMediaOutFrames());
             t.marginFrames = 106;
             Assert.Equal(0u, t.GetMediaOutFrames());
+            MovieDescription md = new MovieDescription("clip\\clip.mov");
+            md.SetMovieFormat(false, false, 2500);
+            md.SetMarginMovieFrames(100);
+            md.SetMarkIn(20);
+            md.SetMarkOut(210);
+            Assert.Equal(0u, md.GetDuration());
+        }
+
+        [Fact]
+        public void NewTimeUnitsKeepTheFractionOfTheFrameRate()
+        {
+            MovieDescription md = new MovieDescription("clip\\clip.mov");
+            md.SetMovieFormat(true, false, 2997);
+            md.SetTimeUnits(1000);
+            Assert.Equal(29970u, md.frameRate);
         }
 
         [Fact]
