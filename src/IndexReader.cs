@@ -231,14 +231,14 @@ namespace IxmeZo.Seltaro.QtCreator
 
             if (indexName.Contains("audio_") && inProgress) 
             {
-                LastField = LastField + FakeDuration;
+                LastField = lastField + FakeDuration;
                 LastRecord = LastRecord + FirstSampleOffset(LastField);
             }
             if (indexName.Contains("video_") && inProgress) 
             {
                 if (MediaType == MediaType.AVC_VID_MEDIA || MediaType == MediaType.DVCPROHD_VID_MEDIA) 
                 {
-                    LastField = LastField + FakeDuration;
+                    LastField = lastField + FakeDuration;
                     LastRecord = LastRecord + FakeDuration / FieldsPerFrame;
                 }
             }

@@ -122,7 +122,8 @@ namespace IxmeZo.Seltaro.QtCreator
             try
             {
                 fh.Seek((Int64)offset, SeekOrigin.Begin);
-                fh.Read(buffer, 0, toRead);
+                Int32 bytesRead = fh.Read(buffer, 0, toRead);
+                Array.Clear(buffer, bytesRead, toRead - bytesRead);
             }
             catch (System.Exception ex)
             {
@@ -149,7 +150,8 @@ namespace IxmeZo.Seltaro.QtCreator
                 {
                     offset = offset + READ_SIZE;
                     fh.Seek((Int64)offset, SeekOrigin.Begin);
-                    fh.Read(buffer, 0, (Int32) READ_SIZE);
+                    Int32 bytesRead = fh.Read(buffer, 0, (Int32) READ_SIZE);
+                    Array.Clear(buffer, bytesRead, (Int32) READ_SIZE - bytesRead);
                 }
                 catch (System.Exception ex)
                 {

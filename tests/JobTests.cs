@@ -241,11 +241,12 @@ namespace QtCreator.Tests
 
                 Mov mov = new Mov(clip.MoviePath);
                 Assert.Equal(new[] { "dvh5", "sowt" }, mov.Formats());
-                // (1040 + 720000) fields, less 20 s; the audio's media out, 3000 fields more, stops at its index's extended end
+                // (1040 + 720000) fields, less 20 s; the audio's media out, 3000 fields more, stops at its index's
+                // extended end, 1040 + 720000 fields
                 Assert.Equal(36002000u, mov.U32(mov.All("moov/mvhd")[0] + 16));
                 long[] mdhd = mov.All("moov/trak/mdia/mdhd");
                 Assert.Equal(36002000u, mov.U32(mdhd[0] + 16));
-                Assert.Equal(360519u * 1920, mov.U32(mdhd[1] + 16));
+                Assert.Equal(360520u * 1920, mov.U32(mdhd[1] + 16));
             }
         }
 

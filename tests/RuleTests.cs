@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using IxmeZo.Seltaro.QtCreator;
 using Xunit;
@@ -62,6 +64,31 @@ namespace QtCreator.Tests
             stsc.AddValues(3, 5, 1);  // chunks 2 to 4, 5 each
             stsc.AddValues(6, 2, 1);
             Assert.Equal(new uint[] { 1, 2, 4, 5 }, new uint[] { 19, 20, 34, 35 }.Select(stsc.GetChunkFromSample));
+        }
+
+        [Fact]
+        public void AnIndexStillBeingWrittenGivesNoStaleRecords()
+        {
+            using (Clip clip = new Clip())
+            {
+                string path = Path.Combine(clip.Folder, "v.idx");
+                clip.Index("v.idx", MediaType.MPEG_HD_MEDIA, 1200, records: Enumerable.Range(0, 600)
+                    .Select(i => new VideoIndexInfo { frameOffset = i * 1000L, frameSize = 1000, pictureType = MpegPixType.IFrame }).ToArray());
+                byte[] data = File.ReadAllBytes(path);
+                // The second block of records holds 8 so far
+                File.WriteAllBytes(path, data.Take(2 * 8192 + 8 * 16).ToArray());
+                VideoIndexReader reader = new VideoIndexReader(path, false);
+                for (int i = 0; i < 520; i++)
+                    Assert.Equal(1000u, reader.GetNext().frameSize);
+                Assert.Equal(0u, reader.GetNext().frameSize);
+                reader.CloseFile();
+                // The first record lies in the second block, not written yet
+                BitConverter.GetBytes(512u).CopyTo(data, 8);
+                File.WriteAllBytes(path, data.Take(2 * 8192).ToArray());
+                reader = new VideoIndexReader(path, false);
+                Assert.Equal(0u, reader.FirstFrameSize);
+                reader.CloseFile();
+            }
         }
 
         [Fact]
