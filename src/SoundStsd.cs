@@ -72,7 +72,7 @@ namespace IxmeZo.Seltaro.QtCreator
 			if(haveSet24BitAtoms)
 				return;
 
-			if(dataFormat == "" || sampleSize == 0 || !littleEndianSet)
+			if(dataFormat == "" || sampleSize != 24 || !littleEndianSet)
 				return;
 
 			// Check if we have all the information needed and if this has already been done.

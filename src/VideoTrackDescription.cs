@@ -181,6 +181,7 @@ namespace IxmeZo.Seltaro.QtCreator
 					}
 					return;
 				}
+				throw new QtUnsupportedException( "MOV generation for constant bit-rate MPEG is not supported, except for D10 streams" );
 			}
 			else if( IsHD() ) {
 				uint mcmpFrameRate;

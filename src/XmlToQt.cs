@@ -406,6 +406,10 @@ namespace IxmeZo.Seltaro.QtCreator
                         {
                             throw new QtBadReturnException();
                         }
+                        if (trackSegment.Count == 0)
+                        {
+                            continue;
+                        }
                         XmlNodeList MediaCompressionTypeList = trackSegment[0].SelectNodes(xmlStyle.VideoCompressionTypeKey, _nsmgr);
                         if (MediaCompressionTypeList.Count != 0)
                         {
@@ -702,7 +706,10 @@ namespace IxmeZo.Seltaro.QtCreator
                                             }
 
                                             videoTrackDescription.SetMediaType("mpeg");
-                                            videoTrackDescription.SetAspectRatio(ndAspectRatio[0].InnerText);
+                                            if (ndAspectRatio.Count > 0)
+                                            {
+                                                videoTrackDescription.SetAspectRatio(ndAspectRatio[0].InnerText);
+                                            }
                                             videoTrackDescription.SetCompressionType(ndMpegCompressionType[0].InnerText);
                                             videoTrackDescription.SetChroma(ndMpegChromaFormat[0].InnerText);
                                             videoTrackDescription.SetGopStructure(ndGopStructure[0].InnerText);
@@ -907,7 +914,10 @@ namespace IxmeZo.Seltaro.QtCreator
                                                     }
 
                                                     videoTrackDescription.SetMediaType("mpeg");
-                                                    videoTrackDescription.SetAspectRatioV2(ndAspectRatio[0].InnerText);
+                                                    if (ndAspectRatio.Count > 0)
+                                                    {
+                                                        videoTrackDescription.SetAspectRatioV2(ndAspectRatio[0].InnerText);
+                                                    }
                                                     videoTrackDescription.SetCompressionType(ndMpegCompressionType[0].InnerText);
                                                     videoTrackDescription.SetChroma(ndMpegChromaFormat[0].InnerText);
                                                     videoTrackDescription.SetGopStructure(ndGopStructure[0].InnerText);
@@ -1295,6 +1305,7 @@ namespace IxmeZo.Seltaro.QtCreator
                     }
                 }
             }
+            ryKey.Close();
 
             if (fake == 1)
             {

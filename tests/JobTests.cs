@@ -217,26 +217,32 @@ namespace QtCreator.Tests
             }
         }
 
+        // Under Mono, closing a handle of a registry key spoils the other open handles of that key: open one a use
+        private static void SetFakeDuration(int value)
+        {
+            using (RegistryKey settings = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\IxmeZo Group\Streaming\MOV"))
+                settings.SetValue("FakeDurationForGrowingFiles", value);
+        }
+
         [Fact]
         public void FakeDurationExtendsGrowingDvcproHdClips()
         {
-            const string key = @"SOFTWARE\IxmeZo Group\Streaming\MOV";
             using (Clip clip = new Clip())
-            using (RegistryKey settings = Registry.LocalMachine.CreateSubKey(key))
             {
                 clip.Index("video_1.idx", MediaType.DVCPROHD_VID_MEDIA, 1040, VioFrameRate.VIO_FR_25, 0, Frame(0, 576000));
                 clip.Index("audio_1.idx", MediaType.AUDIO_PCM16_MEDIA, 1040);
                 string xml = Clip.Summit(Clip.Marks(1040, "")
                     + Clip.Track("PdrDvcproHdTrack", "v.dv", "video_1.idx", 1040, "<Format>Format1080</Format><VideoCompressionType>DVCPROHD</VideoCompressionType>")
-                    + Clip.Track("PdrAudioTrack", "a.pcm", "audio_1.idx", 1040, Pcm16));
-                settings.SetValue("FakeDurationForGrowingFiles", 1);
+                    + Clip.Track("PdrAudioTrack", "a.pcm", "audio_1.idx", 1040, Pcm16)
+                    + "<Track><Type>PdrTimeCodeTrack</Type></Track>"); // no media segment: skipped
+                SetFakeDuration(1);
                 try
                 {
                     XmlToQt.Instance.SummitCreateQtMovieFromXmlString(clip.Folder, xml);
                 }
                 finally
                 {
-                    settings.SetValue("FakeDurationForGrowingFiles", 0);
+                    SetFakeDuration(0);
                 }
 
                 Mov mov = new Mov(clip.MoviePath);

@@ -67,6 +67,21 @@ namespace QtCreator.Tests
         }
 
         [Fact]
+        public void OnlyA24BitSoundDescriptionGetsAWaveAtom()
+        {
+            SoundStsd sixteen = new SoundStsd();
+            sixteen.SetFormat("twos");
+            sixteen.SetSampleSize(16);
+            sixteen.SetEndian(false);
+            Assert.Null(sixteen.GetAtomByName("wave"));
+            SoundStsd twentyFour = new SoundStsd();
+            twentyFour.SetFormat("in24");
+            twentyFour.SetEndian(false);
+            twentyFour.SetSampleSize(24);
+            Assert.NotNull(twentyFour.GetAtomByName("wave"));
+        }
+
+        [Fact]
         public void AnIndexStillBeingWrittenGivesNoStaleRecords()
         {
             using (Clip clip = new Clip())
