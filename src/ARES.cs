@@ -19,9 +19,9 @@ namespace IxmeZo.Seltaro.QtCreator {
             uint interlaced, height2, numPreviews;
             uint compressionId = CompressionId;
             switch (compressionId) {
-                case 1241:
-                case 1242:
-                case 1243:
+                case DnxUtil.DNXHD_CID_1080I_220X:
+                case DnxUtil.DNXHD_CID_1080I_145:
+                case DnxUtil.DNXHD_CID_1080I_220:
                     interlaced = 0;
                     height2 = height / 2;
                     numPreviews = 4;

@@ -222,11 +222,11 @@ namespace IxmeZo.Seltaro.QtCreator
             
             if (FrameRate == VioFrameRate.VIO_FR_25 || FrameRate == VioFrameRate.VIO_FR_50) 
             {
-                FakeDuration = 720000;
+                FakeDuration = (UInt32)FakeDur.PAL;
             } 
             else 
             {
-                FakeDuration = 863136;
+                FakeDuration = (UInt32)FakeDur.NTSC;
             }
 
             if (indexName.Contains("audio_") && inProgress) 

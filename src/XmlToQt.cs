@@ -426,7 +426,7 @@ namespace IxmeZo.Seltaro.QtCreator
                 }
                 if (addFakeDuration)
                 {
-                    movieMarkOut += (uint)(ntscVideo ? (863136) : (720000));    // 28842 or 28800
+                    movieMarkOut += (uint)(ntscVideo ? FakeDur.NTSC : FakeDur.PAL);    // 28842 or 28800
                     movieDescription.SetMarkIn((uint)movieMarkIn);
                     movieDescription.SetMarkOut((uint)movieMarkOut);
                 }
@@ -508,7 +508,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                 }
                                 if (addFakeDuration)
                                 {
-                                    lMediaOut += (uint)(ntscVideo ? (863136) : (720000));    // 28842 or 28800
+                                    lMediaOut += (uint)(ntscVideo ? FakeDur.NTSC : FakeDur.PAL);    // 28842 or 28800
                                 }
 
                                 // Get the track name
