@@ -17,8 +17,7 @@ namespace IxmeZo.Seltaro.QtCreator {
 
         public override long DoOutputBasicFixedPart(long location) {
             uint interlaced, height2, numPreviews;
-            uint compressionId = CompressionId;
-            switch (compressionId) {
+            switch (CompressionId) {
                 case DnxUtil.DNXHD_CID_1080I_220X:
                 case DnxUtil.DNXHD_CID_1080I_145:
                 case DnxUtil.DNXHD_CID_1080I_220:

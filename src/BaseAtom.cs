@@ -198,7 +198,7 @@ namespace IxmeZo.Seltaro.QtCreator
             // Output the Header
             lenHere = DoOutputHeader(location);
             location = location + lenHere + lenSaveLocation;
-            total += (UInt32)lenHere + lenSaveLocation;
+            total += lenHere + lenSaveLocation;
 
             // Output the Basic fixed part of the atom
             lenHere = DoOutputBasicFixedPart(location);

@@ -31,18 +31,12 @@ namespace IxmeZo.Seltaro.QtCreator {
 
         public override long DoOutputBasicFixedPart(long location) {
             OutputOne(location, version);
-            long tmp = location + 1;
-            OutputThree(tmp, flags);
-            tmp = location + 4;
-            OutputLong(tmp, compositionOffsetToDTDDeltaShift);
-            tmp = location + 8;
-            OutputLong(tmp, leastDecodeToDisplayDelta); //-STCFRAME
-            tmp = location + 12;
-            OutputLong(tmp, greatestDecodeToDisplayDelta); //STCFRAME*n
-            tmp = location + 16;
-            OutputLong(tmp, displayStartTime);
-            tmp = location + 20;
-            OutputLong(tmp, displayEndTime);
+            OutputThree(location + 1, flags);
+            OutputLong(location + 4, compositionOffsetToDTDDeltaShift);
+            OutputLong(location + 8, leastDecodeToDisplayDelta); //-STCFRAME
+            OutputLong(location + 12, greatestDecodeToDisplayDelta); //STCFRAME*n
+            OutputLong(location + 16, displayStartTime);
+            OutputLong(location + 20, displayEndTime);
 
             return baseLength;
         }

@@ -243,10 +243,10 @@ namespace IxmeZo.Seltaro.QtCreator
                 }
             }
 
-            BitRate = (Int32) BitConverter.ToInt32(buffer, 40);
+            BitRate = BitConverter.ToInt32(buffer, 40);
             
-            version = (Int32) BitConverter.ToInt32(buffer, 44);
-            RecordOffset = (UInt32) BitConverter.ToUInt32(buffer, 48);
+            version = BitConverter.ToInt32(buffer, 44);
+            RecordOffset = BitConverter.ToUInt32(buffer, 48);
         }
 
         protected UInt32 FirstSampleOffset(UInt32 fields)

@@ -81,30 +81,21 @@ namespace IxmeZo.Seltaro.QtCreator {
         public override long DoOutputBasicFixedPart(long location) {
             try {
                 OutputOne(location, version); //version
-                long tmp = location + 1;
-                OutputThree(tmp, flags);
-                tmp = location + 4;
-                OutputOne(tmp, iodTag);
-                tmp = location + 5;
-                OutputOne(tmp, descriptorLength);
-                tmp = location + 6;
-                OutputTwo(tmp, objDescriptorID);
-                tmp = location + 8;
-                OutputOne(tmp, objDescriptorProfileLevel);
-                tmp = location + 9;
-                OutputOne(tmp, sceneProfileLevel);
-                tmp = location + 10;
-                OutputOne(tmp, audioProfileLevel);
-                tmp = location + 11;
-                OutputOne(tmp, videoProfileLevel);
-                tmp = location + 12;
-                OutputOne(tmp, graphicsProfileLevel);
+                OutputThree(location + 1, flags);
+                OutputOne(location + 4, iodTag);
+                OutputOne(location + 5, descriptorLength);
+                OutputTwo(location + 6, objDescriptorID);
+                OutputOne(location + 8, objDescriptorProfileLevel);
+                OutputOne(location + 9, sceneProfileLevel);
+                OutputOne(location + 10, audioProfileLevel);
+                OutputOne(location + 11, videoProfileLevel);
+                OutputOne(location + 12, graphicsProfileLevel);
                 for (int i = 0; i < numberOfEntries; i++) {
-                    tmp = location + 13 + (i * 6);
+                    long entry = location + 13 + (i * 6);
                     int j = i * 3;
-                    OutputOne(tmp, (byte)esidTag[j]);
-                    OutputOne(tmp + 1, (byte)esidTag[j + 1]);
-                    OutputLong(tmp + 2, esidTag[j + 2]);
+                    OutputOne(entry, (byte)esidTag[j]);
+                    OutputOne(entry + 1, (byte)esidTag[j + 1]);
+                    OutputLong(entry + 2, esidTag[j + 2]);
                 }
             } catch (Exception ex) {
                 throw new QtErrorException("iods: " + ex.Message);

@@ -273,12 +273,12 @@ namespace IxmeZo.Seltaro.QtCreator
                 }
 
                 else if ( (h.IsInvalid == true) && (num_attempts == 2))
-                {   LogAccess.Trace(String.Format("Failed to open movFile for writing, MAX retries reached"));
+                {   LogAccess.Trace("Failed to open movFile for writing, MAX retries reached");
 
                     throw new QtErrorException("Can't open movFile for writing");
                 }
                 
-                LogAccess.Trace(String.Format("Can't open movFile for writing, attempt: {0}", num_attempts ));
+                LogAccess.Trace("Can't open movFile for writing, attempt: {0}", num_attempts);
                 Thread.Sleep(200);
             }
 
@@ -399,8 +399,7 @@ namespace IxmeZo.Seltaro.QtCreator
 
             tkhd.SetDuration(t.GetDurationShifted());
 
-            uint neg_delf = stbl.FirstPlayableFrameInTrakShifted;
-            elst.AddValues(t.GetDurationShifted(), neg_delf, 0x00010000);
+            elst.AddValues(t.GetDurationShifted(), stbl.FirstPlayableFrameInTrakShifted, 0x00010000);
 
             if (t.trackType == TrackType.VideoTrack) //this is video atom
             {
@@ -537,9 +536,6 @@ namespace IxmeZo.Seltaro.QtCreator
             }
 
             mvhd.SetTrackCount(numTraks);
-
-            uint maxTrakDurationShifted = tkhd.GetDuration();
-            uint oldMoovDurationShifted = mvhd.GetDuration();
         }
 
     }

@@ -221,7 +221,7 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public uint GetDurationShifted()
         {
-            return TimeScaleShiftedValue(GetDuration()); ;
+            return TimeScaleShiftedValue(GetDuration());
         }
 
         private uint TimeScaleShiftedValue(uint v)

@@ -48,11 +48,9 @@ namespace IxmeZo.Seltaro.QtCreator {
         public override long DoOutputBasicFixedPart(long location) {
             try {
                 OutputOne(location, version); //version
-                long tmp = location + 1;
-                OutputThree(tmp, flags);
+                OutputThree(location + 1, flags);
                 for (int i = 0; i < numberOfEntries; i++) {
-                    tmp = location + 4 + i;
-                    OutputOne(tmp, (byte)sampleDependencyTable[i]);
+                    OutputOne(location + 4 + i, (byte)sampleDependencyTable[i]);
                 }
             } catch (Exception ex) {
                 throw new QtErrorException("Sdtp: " + ex.Message);

@@ -37,13 +37,10 @@ namespace IxmeZo.Seltaro.QtCreator {
 
         public override long DoOutputBasicFixedPart(long location) {
             OutputOne(location, version); //version
-            long tmp = location + 1;
-            OutputThree(tmp, flags);
-            tmp = location + 4;
-            OutputLong(tmp, numberOfEntries);
+            OutputThree(location + 1, flags);
+            OutputLong(location + 4, numberOfEntries);
             for (int i = 0; i < numberOfEntries; i++) {
-                tmp = location + 8 + (i * 8);
-                OutputLongLong(tmp, chunkOffsetTable[i * 2]);
+                OutputLongLong(location + 8 + (i * 8), chunkOffsetTable[i * 2]);
             }
 
             return baseLength;

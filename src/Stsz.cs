@@ -51,15 +51,11 @@ namespace IxmeZo.Seltaro.QtCreator {
         public override long DoOutputBasicFixedPart(long location) {
             try {
                 OutputOne(location, version); //version
-                long tmp = location + 1;
-                OutputThree(tmp, flags);
-                tmp = location + 4;
-                OutputLong(tmp, sampleSize);
-                tmp = location + 8;
-                OutputLong(tmp, numberOfEntries);
+                OutputThree(location + 1, flags);
+                OutputLong(location + 4, sampleSize);
+                OutputLong(location + 8, numberOfEntries);
                 for (int i = 0; i < sampleSizeTable.Count; i++) {
-                    tmp = location + 12 + (i * 4);
-                    OutputLong(tmp, sampleSizeTable[i]);
+                    OutputLong(location + 12 + (i * 4), sampleSizeTable[i]);
                 }
             } catch (Exception ex) {
                 throw new QtErrorException("Stsz: {" + ex.Message);

@@ -121,7 +121,7 @@ namespace IxmeZo.Seltaro.QtCreator
             Int32 toRead = (Int32) READ_SIZE;
             try
             {
-                fh.Seek((Int64)offset, SeekOrigin.Begin);
+                fh.Seek(offset, SeekOrigin.Begin);
                 Int32 bytesRead = fh.Read(buffer, 0, toRead);
                 Array.Clear(buffer, bytesRead, toRead - bytesRead);
             }
@@ -149,7 +149,7 @@ namespace IxmeZo.Seltaro.QtCreator
                 try
                 {
                     offset = offset + READ_SIZE;
-                    fh.Seek((Int64)offset, SeekOrigin.Begin);
+                    fh.Seek(offset, SeekOrigin.Begin);
                     Int32 bytesRead = fh.Read(buffer, 0, (Int32) READ_SIZE);
                     Array.Clear(buffer, bytesRead, (Int32) READ_SIZE - bytesRead);
                 }

@@ -131,12 +131,12 @@ namespace IxmeZo.Seltaro.QtCreator
 					height = 720;
 					if( IsNTSC() ) {
                         sampleSize = 240000;
-						fourCC = string.Format( "dvhp" );
+						fourCC = "dvhp";
 						compressorName = "CYNEBEX DVCPro 100 720p NTSC";
 					}
 					else {
                         sampleSize = 288000;
-						fourCC = string.Format( "dvhq" );
+						fourCC = "dvhq";
 						compressorName = "CYNEBEX DVCPro 100 720p PAL";
 					}
 					break;
@@ -719,8 +719,6 @@ namespace IxmeZo.Seltaro.QtCreator
 		}
 		//----------------------------------------------------------------------------
 		public override Tapt CreateTapt() {
-			uint width          = this.width;
-			uint height         = this.height;
 			Tapt tapt            = null;
 			Clef clef            = null;
 			Prof prof            = null;
@@ -809,66 +807,66 @@ namespace IxmeZo.Seltaro.QtCreator
 				case "hdva":
 				case "hdv9":
 					clef = new Clef( 1248.0, 702.0 );
-					prof = new Prof( (uint)width,  (uint)height );
-					enof = new Enof( (uint)width,  (uint)height );
+					prof = new Prof( width,  height );
+					enof = new Enof( width,  height );
 					break;
 				case "hdv3":
 				case "hdv2":
 				case "hdv7":
 				case "hdv8":
 					clef = new Clef( 1888.0, 1062.0 );
-					prof = new Prof( 1920.0, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( 1920.0, height );
+					enof = new Enof( width, height );
 					break;
 				case "xdva":
 				case "xdv9":
 				case "xdv5":
 				case "xdv1":
 					clef = new Clef( 1248.0, 702.0 );
-					prof = new Prof( (uint)width, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( width, height );
+					enof = new Enof( width, height );
 					break;
 				case "xdvc":
 				case "xdvb":
 				case "xdve":
 				case "xdvf":
 					clef = new Clef( 1888.0, 1062.0 );
-					prof = new Prof( 1920.0, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( 1920.0, height );
+					enof = new Enof( width, height );
 					break;
 				case "xdv3":
 				case "xdv2":
 				case "xdv7":
 				case "xdv8":
 					clef = new Clef( 1888.0, 1062.0 );
-					prof = new Prof( 1920.0, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( 1920.0, height );
+					enof = new Enof( width, height );
 					break;
 				case "xd5a":
 				case "xd59":
 					clef = new Clef( 1248.0, 702.0 );
-					prof = new Prof( (uint)width, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( width, height );
+					enof = new Enof( width, height );
 					break;
 				case "xd5c":
 				case "xd5b":
 				case "xd5e":
 				case "xd5f":
 					clef = new Clef( 1888.0, 1062.0 );
-					prof = new Prof( 1920.0, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( 1920.0, height );
+					enof = new Enof( width, height );
 					break;
 				case "ai56":
 				case "ai55":
 					clef = new Clef( 1888.0, 1062.0 );
-					prof = new Prof( 1920.0, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( 1920.0, height );
+					enof = new Enof( width, height );
 					break;
 				case "ai5p":
 				case "ai5q":
 					clef = new Clef( 1248.0, 702.0 );
-					prof = new Prof( 1280.0, (uint)height );
-					enof = new Enof( (uint)width, (uint)height );
+					prof = new Prof( 1280.0, height );
+					enof = new Enof( width, height );
 					break ;
 				case "apcn":
 				case "apcs":

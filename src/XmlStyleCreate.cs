@@ -7,8 +7,7 @@ namespace IxmeZo.Seltaro.QtCreator
         public static XmlStyle GetStyle(XmlElement xmlRoot, XmlNamespaceManager nsMgr)
         {
             const string v1Key    = "/ns:XML/ns:Data";
-            const string v2Key0   = "/ns:Asset";
-            const string v2Key    = "/xsi:Asset";
+            const string v2Key    = "/ns:Asset";
 
             nsMgr.AddNamespace("ns", "PdrDB__1.0");
 
@@ -19,7 +18,7 @@ namespace IxmeZo.Seltaro.QtCreator
             nsMgr.RemoveNamespace("ns", "PdrDB__1.0");
 
             nsMgr.AddNamespace("ns", "");
-            if (xmlRoot.SelectNodes(v2Key0, nsMgr).Count > 0)
+            if (xmlRoot.SelectNodes(v2Key, nsMgr).Count > 0)
             {
                 nsMgr.AddNamespace("xsi", "http://www.w3.org/2001/XMLSchema-instance");
                 return new XmlStyleV2();

@@ -181,20 +181,20 @@ namespace IxmeZo.Seltaro.QtCreator
                     LogAccess.LogMsg("Bad XML style for " + folderName);
                     throw new QtBadReturnException();
                 }
-                XmlNodeList assetIdList = (XmlNodeList)ndRoot.SelectNodes(xmlStyle.SourceClipKey, _nsmgr);
+                XmlNodeList assetIdList = ndRoot.SelectNodes(xmlStyle.SourceClipKey, _nsmgr);
                 XmlNodeList clipList = null;
                 if (assetIdList.Count > 0)
                 {
                     clipList = assetIdList;
                 }
-                XmlNodeList ndMovie = (XmlNodeList)ndRoot.SelectNodes(xmlStyle.MovieKey, _nsmgr);
+                XmlNodeList ndMovie = ndRoot.SelectNodes(xmlStyle.MovieKey, _nsmgr);
                 if (ndMovie.Count == 0)
                 {
                     LogAccess.LogMsg("No MOVIE entry found in XML: {0}", folderName);
                     throw new QtBadReturnException();
                 }
 
-                XmlNodeList ndTemp = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieNameKey, _nsmgr);
+                XmlNodeList ndTemp = ndMovie[0].SelectNodes(xmlStyle.MovieNameKey, _nsmgr);
                 String movieName;
                 if (ndTemp.Count == 0)
                 {
@@ -204,17 +204,17 @@ namespace IxmeZo.Seltaro.QtCreator
                 {
                     movieName = ndTemp[0].InnerText;
                 }
-                XmlNodeList groupName = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieGroupNameKey, _nsmgr);
-                XmlNodeList dataSet = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieDatasetNameKey, _nsmgr);
-                XmlNodeList ndMarkIn = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieMarkInKey, _nsmgr);
-                XmlNodeList ndMarkOut = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieMarkOutKey, _nsmgr);
-                XmlNodeList ndMinMarkIn = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieMinMarkInKey, _nsmgr);
-                XmlNodeList ndMaxMarkOut = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieMaxMarkOutKey, _nsmgr);
-                XmlNodeList ndCreateTime = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieCreatedKey, _nsmgr);
-                XmlNodeList ndDateTime = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieModifiedKey, _nsmgr);
-                XmlNodeList ndMovieFormat = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieVideoFormatKey, _nsmgr);
-                XmlNodeList ndMovieTimecode = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieFirstTimecodeKey, _nsmgr);
-                XmlNodeList ndMovieConstruction = (XmlNodeList)ndMovie[0].SelectNodes(xmlStyle.MovieConstructionKey, _nsmgr);
+                XmlNodeList groupName = ndMovie[0].SelectNodes(xmlStyle.MovieGroupNameKey, _nsmgr);
+                XmlNodeList dataSet = ndMovie[0].SelectNodes(xmlStyle.MovieDatasetNameKey, _nsmgr);
+                XmlNodeList ndMarkIn = ndMovie[0].SelectNodes(xmlStyle.MovieMarkInKey, _nsmgr);
+                XmlNodeList ndMarkOut = ndMovie[0].SelectNodes(xmlStyle.MovieMarkOutKey, _nsmgr);
+                XmlNodeList ndMinMarkIn = ndMovie[0].SelectNodes(xmlStyle.MovieMinMarkInKey, _nsmgr);
+                XmlNodeList ndMaxMarkOut = ndMovie[0].SelectNodes(xmlStyle.MovieMaxMarkOutKey, _nsmgr);
+                XmlNodeList ndCreateTime = ndMovie[0].SelectNodes(xmlStyle.MovieCreatedKey, _nsmgr);
+                XmlNodeList ndDateTime = ndMovie[0].SelectNodes(xmlStyle.MovieModifiedKey, _nsmgr);
+                XmlNodeList ndMovieFormat = ndMovie[0].SelectNodes(xmlStyle.MovieVideoFormatKey, _nsmgr);
+                XmlNodeList ndMovieTimecode = ndMovie[0].SelectNodes(xmlStyle.MovieFirstTimecodeKey, _nsmgr);
+                XmlNodeList ndMovieConstruction = ndMovie[0].SelectNodes(xmlStyle.MovieConstructionKey, _nsmgr);
 
                 if (!IsPathGood(dataSet, groupName))
                 {
@@ -590,7 +590,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                             }
                                             TimecodeTrackDescription timecodeTrackDescription
                                                         = new TimecodeTrackDescription(fileName, trackNumberStr);
-                                            trackDescription = (TrackDescription)timecodeTrackDescription;
+                                            trackDescription = timecodeTrackDescription;
                                             timecodeTrackDescription.SetDropFrame(dropFrame);
                                             uint timecode = 0;
                                             if (ndTrackType[0].InnerText == "TimecodeTrack")            // Aurora
@@ -624,7 +624,7 @@ namespace IxmeZo.Seltaro.QtCreator
 
                                         // DV
                                         case "PdrDvcproHdTrack":
-                                            trackDescription = (TrackDescription)(new VideoTrackDescriptionFixedSize(fileName, trackNumberStr, inProgress));
+                                            trackDescription = new VideoTrackDescriptionFixedSize(fileName, trackNumberStr, inProgress);
                                             videoTrackDescription = (VideoTrackDescription)trackDescription;
                                             videoTrackDescription.SetDefinition("HD");
                                             videoTrackDescription.SetAspectRatio("9x16");
@@ -638,7 +638,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                             }
                                             break;
                                         case "PdrDvcpro25Track":
-                                            trackDescription = (TrackDescription)(new VideoTrackDescriptionFixedSize(fileName, trackNumberStr, inProgress));
+                                            trackDescription = new VideoTrackDescriptionFixedSize(fileName, trackNumberStr, inProgress);
                                             videoTrackDescription = (VideoTrackDescription)trackDescription;
                                             videoTrackDescription.SetDefinition("StdDef");
                                             if (ndAspectRatio.Count > 0)
@@ -655,7 +655,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                             }
                                             break;
                                         case "PdrDvcpro50Track":
-                                            trackDescription = (TrackDescription)(new VideoTrackDescriptionFixedSize(fileName, trackNumberStr, inProgress));
+                                            trackDescription = new VideoTrackDescriptionFixedSize(fileName, trackNumberStr, inProgress);
                                             videoTrackDescription = (VideoTrackDescription)trackDescription;
                                             videoTrackDescription.SetDefinition("StdDef");
                                             if (ndAspectRatio.Count > 0)
@@ -682,7 +682,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                                 LogAccess.LogMsg("Missing Mpeg Xml field: {0}", folderName);
                                                 throw new QtBadReturnException();
                                             }
-                                            trackDescription = (TrackDescription)(new VideoTrackDescriptionVariableSize(fileName, trackNumberStr, inProgress));
+                                            trackDescription = new VideoTrackDescriptionVariableSize(fileName, trackNumberStr, inProgress);
                                             videoTrackDescription = (VideoTrackDescription)trackDescription;
                                             if (trackType == "PdrMpegStdDefVideoTrack")
                                             {
@@ -890,7 +890,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                                         LogAccess.LogMsg("Missing Mpeg Xml field: {0}", folderName);
                                                         throw new QtBadReturnException();
                                                     }
-                                                    trackDescription = (TrackDescription)(new VideoTrackDescriptionVariableSize(fileName, trackNumberStr, inProgress));
+                                                    trackDescription = new VideoTrackDescriptionVariableSize(fileName, trackNumberStr, inProgress);
                                                     videoTrackDescription = (VideoTrackDescription)trackDescription;
                                                     if (ndFormat[0].InnerText.Contains("Format525") || ndFormat[0].InnerText.Contains("Format625"))
                                                     {
@@ -1249,7 +1249,6 @@ namespace IxmeZo.Seltaro.QtCreator
             string tcStr = tcString + ",";
             int j = 0;
             uint result = 0;
-            uint temp = 0;
             while (true)
             {
                 int col = tcStr.IndexOfAny(new char[] { ';', ':', ',', '.' }, j);
@@ -1257,11 +1256,10 @@ namespace IxmeZo.Seltaro.QtCreator
                 {
                     break;
                 }
-                string dtcElement = tcStr.Substring(j, (int)(col - j));
+                string dtcElement = tcStr.Substring(j, col - j);
                 result <<= 8;
-                temp = System.Convert.ToUInt32(dtcElement);
-                result += temp;
-                j = (int)(col + 1);
+                result += System.Convert.ToUInt32(dtcElement);
+                j = col + 1;
             }
 
             if (dropFrame)
