@@ -16,18 +16,18 @@ namespace IxmeZo.Seltaro.QtCreator {
         }
 
         public override long DoOutputBasicFixedPart(long location) {
-            uint interlaced, height2, numPreviews;
+            uint progressive, fieldHeight, numPreviews;
             switch (CompressionId) {
                 case DnxUtil.DNXHD_CID_1080I_220X:
                 case DnxUtil.DNXHD_CID_1080I_145:
                 case DnxUtil.DNXHD_CID_1080I_220:
-                    interlaced = 0;
-                    height2 = height / 2;
+                    progressive = 0;
+                    fieldHeight = height / 2;
                     numPreviews = 4;
                     break;
                 default:
-                    interlaced = 1;
-                    height2 = height;
+                    progressive = 1;
+                    fieldHeight = height;
                     numPreviews = 6;
                     break;
             }
@@ -35,8 +35,8 @@ namespace IxmeZo.Seltaro.QtCreator {
             OutputString(location + 4, "0001");
             OutputLong(location + 8, CompressionId);
             OutputLong(location + 12, width);
-            OutputLong(location + 16, height2);
-            OutputLong(location + 20, interlaced > 0 ? 1 : 2);
+            OutputLong(location + 16, fieldHeight);
+            OutputLong(location + 20, progressive > 0 ? 1 : 2);
             OutputLong(location + 24, 0);
             OutputLong(location + 28, numPreviews);
             for (int i = 0; i < 80; i++) {

@@ -17,7 +17,7 @@ namespace IxmeZo.Seltaro.QtCreator
             return 1;
         }
 
-        private UInt32 SetTimeFromDateTime(DateTime t)
+        private UInt32 TimeFromDateTime(DateTime t)
         {
             const String epochString = "1904-01-01";
             DateTime epoch = Convert.ToDateTime(epochString);
@@ -27,12 +27,12 @@ namespace IxmeZo.Seltaro.QtCreator
 
         public void SetCreationTime(DateTime t)
         {
-            creationTime = SetTimeFromDateTime(t);
+            creationTime = TimeFromDateTime(t);
         }
 
         public void SetModificationTime(DateTime t)
         {
-            modificationTime = SetTimeFromDateTime(t);
+            modificationTime = TimeFromDateTime(t);
         }
 
         public void SetTimeScale(UInt32 v1)

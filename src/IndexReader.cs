@@ -146,14 +146,14 @@ namespace IxmeZo.Seltaro.QtCreator
         private FileStream OpenIndexFile(String indexName)
         {
             // Open index file
-            UInt32 fileReadAttributes = 0x80000000;
+            UInt32 fileReadAccess = 0x80000000;
             UInt32 fileShare = 0x00000003;      // share read and write
             UInt32 fileMode = 3;                // open existing
             UInt32 fileAttributes = 0x00000080; // normal
 
             SafeFileHandle fileHandle =
                 FileMethods.CreateFileW(indexName,
-                        fileReadAttributes,
+                        fileReadAccess,
                         fileShare,
                         IntPtr.Zero,
                         fileMode,
@@ -166,7 +166,7 @@ namespace IxmeZo.Seltaro.QtCreator
             }
             
 
-            Int32 BytesReturned = 0;
+            Int32 bytesReturned = 0;
             NativeOverlapped noverlap = new NativeOverlapped();
             FileMethods.DeviceIoControl(fileHandle,
                                         FileMethods.EIoCvfsControlCode.F_ENABLERTIO,
@@ -174,7 +174,7 @@ namespace IxmeZo.Seltaro.QtCreator
                                         0,
                                         IntPtr.Zero,
                                         0,
-                                        ref BytesReturned,
+                                        ref bytesReturned,
                                         ref noverlap);
             return new FileStream(fileHandle, FileAccess.Read);
         }

@@ -43,7 +43,7 @@ namespace IxmeZo.Seltaro.QtCreator
                 
                 movieHeader.AddAtom(moov);
 
-                HdAtom m = new Mvhd();
+                HdAtom mvhd = new Mvhd();
 
                 if (md.GetMarkOutFrames() <= md.GetMarkInFrames())
                 {
@@ -55,28 +55,28 @@ namespace IxmeZo.Seltaro.QtCreator
                 }
 
 
-                m.SetDuration(md.GetDurationShifted());
+                mvhd.SetDuration(md.GetDurationShifted());
 
-                m.SetTimeScale(md.frameRate);
-                m.SetCreationTime(md.creationTime);
-                m.SetModificationTime(md.modificationTime);
+                mvhd.SetTimeScale(md.frameRate);
+                mvhd.SetCreationTime(md.creationTime);
+                mvhd.SetModificationTime(md.modificationTime);
 
-                UdtaAtom u = new UdtaAtom();
+                UdtaAtom udta = new UdtaAtom();
 
-                GrowingAtomInt gai = new GrowingAtomInt(md.inProgress);
-                u.AddAtom(gai);
+                GrowingAtomInt grow = new GrowingAtomInt(md.inProgress);
+                udta.AddAtom(grow);
 
-                moov.AddAtom(u);
+                moov.AddAtom(udta);
 
-                moov.AddAtom(m);
+                moov.AddAtom(mvhd);
 
 
 
                 //testing suggests that IODS is only needed under certain circumstances....
                 if (md.needIods)
                 {
-                    IodsAtom ods = new IodsAtom();
-                    moov.AddAtom(ods);
+                    IodsAtom iods = new IodsAtom();
+                    moov.AddAtom(iods);
                 }
 
                 foreach (TrackDescription t in md.trackList)
@@ -348,7 +348,7 @@ namespace IxmeZo.Seltaro.QtCreator
             Gmhd gmhd;
             Gmin gmin;
             Tmcd tmcd;
-            Tmci tmci;
+            Tcmi tcmi;
             Dinf dinf;
             Dref dref;
             Stbl stbl;
@@ -469,8 +469,8 @@ namespace IxmeZo.Seltaro.QtCreator
                 gmhd.AddAtom(gmin);
 
                 tmcd = new Tmcd();
-                tmci = new Tmci();
-                tmcd.AddAtom(tmci);
+                tcmi = new Tcmi();
+                tmcd.AddAtom(tcmi);
                 gmhd.AddAtom(tmcd);
 
                 minf.AddAtom(gmhd);

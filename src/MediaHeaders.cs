@@ -43,8 +43,8 @@ namespace IxmeZo.Seltaro.QtCreator {
     }
 
     // Timecode media information: how the timecode text is shown
-    public class Tmci : BaseAtom {
-        public Tmci() {
+    public class Tcmi : BaseAtom {
+        public Tcmi() {
             baseLevel = 7;
             name = "tcmi";
             baseLength = 25;

@@ -76,22 +76,22 @@ namespace IxmeZo.Seltaro.QtCreator
             bool gotOne = false;
 
 
-            foreach (TrackDescription i in this.trackList)
+            foreach (TrackDescription t in this.trackList)
             {
-                if (i is VideoTrackDescription)
+                if (t is VideoTrackDescription)
                 {
-                    fpf = i.GetFieldsPerFrame();
+                    fpf = t.GetFieldsPerFrame();
                     gotOne = true;
                     break;
                 }
             }
             if (!gotOne)
             {
-                foreach (TrackDescription i in this.trackList)
+                foreach (TrackDescription t in this.trackList)
                 {
-                    if (i is AudioTrackDescription)
+                    if (t is AudioTrackDescription)
                     {
-                        uint afpf = i.GetFieldsPerFrame();
+                        uint afpf = t.GetFieldsPerFrame();
                         if (afpf > 0 && afpf < 3)
 
                         {
@@ -109,16 +109,16 @@ namespace IxmeZo.Seltaro.QtCreator
                 throw new QtErrorException("Bad fields per frame value");
             }
 
-            foreach (TrackDescription i in this.trackList)
+            foreach (TrackDescription t in this.trackList)
             {
-                if (i is VideoTrackDescription)
+                if (t is VideoTrackDescription)
                 {
                     //LEAVE VIDEO AS IS
                 }
                 else
                 {
                   
-                  i.SetFieldsPerFrame(fpf);
+                  t.SetFieldsPerFrame(fpf);
                 }
             }
         }

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace IxmeZo.Seltaro.QtCreator {
     public enum SampleDependency {
-        EarlierDisplyTimesAllowed = 0x40,
+        EarlierDisplayTimesAllowed = 0x40,
         DoesNotDependOnOthers = 0x20,
         IsKey = DoesNotDependOnOthers,
         DependsOnOthers = 0x10,
         IsNotDependedOnByOthers = 0x08,
         IsDependedOnByOthers = 0x04,
-        XHasNoRedundantCoding = 0x02,
+        HasNoRedundantCoding = 0x02,
         HasRedundantCoding = 0x01
     }
 

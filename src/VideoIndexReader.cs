@@ -6,7 +6,7 @@ namespace IxmeZo.Seltaro.QtCreator
     public class VideoIndexReader : IndexReader
     {
         private UInt32 totalFrames;
-        private Boolean isCBG = false;
+        private Boolean isConstantBitRate = false;
         private UInt32 firstFrameSize;
 
         public UInt32 TotalFrames
@@ -22,16 +22,16 @@ namespace IxmeZo.Seltaro.QtCreator
             }
         }
 
-        public Boolean IsCBG
+        public Boolean IsConstantBitRate
         {
             get
             {
-                return isCBG;
+                return isConstantBitRate;
             }
 
             set
             {
-                isCBG = value;
+                isConstantBitRate = value;
             }
         }
 
@@ -88,16 +88,16 @@ namespace IxmeZo.Seltaro.QtCreator
             {
                 if ((BitConverter.ToUInt32(buffer, 36) & 4) > 0)
                 {
-                    isCBG = true;
+                    isConstantBitRate = true;
                 }
                 else
                 {
-                    isCBG = false;
+                    isConstantBitRate = false;
                 }
             }
             else
             {
-                isCBG = true;
+                isConstantBitRate = true;
             }
 
             AuxDnx10Bit = false;
@@ -142,7 +142,7 @@ namespace IxmeZo.Seltaro.QtCreator
         {
             VideoIndexInfo res = new VideoIndexInfo();
             Int32 raw = (Int32)index * 16;
-            UInt16 frameype = 0;
+            UInt16 frameType = 0;
 
             if (index >= lastEntry)
             {
@@ -166,10 +166,10 @@ namespace IxmeZo.Seltaro.QtCreator
                 res.frameOffset = BitConverter.ToInt64(buffer, raw);
                 res.frameSize = BitConverter.ToUInt32(buffer, raw + 8);
 
-                frameype = BitConverter.ToUInt16(buffer, raw + 12);
-                res.pictureType = (MpegPixType)(frameype & 3);
-                frameype = BitConverter.ToUInt16(buffer, raw + 14);
-                res.pictureStruct = (MpegPixStruct)(frameype & 3);
+                frameType = BitConverter.ToUInt16(buffer, raw + 12);
+                res.pictureType = (MpegPixType)(frameType & 3);
+                frameType = BitConverter.ToUInt16(buffer, raw + 14);
+                res.pictureStruct = (MpegPixStruct)(frameType & 3);
             }
             index++;
             return res;

@@ -41,7 +41,7 @@ namespace IxmeZo.Seltaro.QtCreator
 			SetTrackAsVideo();
 			chunkSizeInFrames = 15;
 			idxReader = new VideoIndexReader(trackIndexName, inProgress);
-			constantBitRate = idxReader.IsCBG;
+			constantBitRate = idxReader.IsConstantBitRate;
 			firstFrameSize = idxReader.FirstFrameSize;
 			firstFrame = idxReader.FirstFrame;
 			lastFrame = idxReader.LastFrame;
@@ -1087,7 +1087,7 @@ namespace IxmeZo.Seltaro.QtCreator
 						}
 					}
 					else if( vii.pictureType == MpegPixType.PFrame ) {
-						sdtp.AddValues( SampleDependency.EarlierDisplyTimesAllowed );
+						sdtp.AddValues( SampleDependency.EarlierDisplayTimesAllowed );
 						ctts.AddIorP();
 						if( bCount > 0 ) {
 							bCount = 0;

@@ -5,7 +5,7 @@ namespace IxmeZo.Seltaro.QtCreator
         public VideoTrackDescriptionVariableSize(string name, string indexFile, bool inProgress)
             : base(name, indexFile, inProgress)
         {
-            this.constantBitRate = idxReader.IsCBG;
+            this.constantBitRate = idxReader.IsConstantBitRate;
         }
     }
 }

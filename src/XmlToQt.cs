@@ -410,14 +410,14 @@ namespace IxmeZo.Seltaro.QtCreator
                         {
                             continue;
                         }
-                        XmlNodeList MediaCompressionTypeList = trackSegment[0].SelectNodes(xmlStyle.VideoCompressionTypeKey, _nsmgr);
-                        if (MediaCompressionTypeList.Count != 0)
+                        XmlNodeList mediaCompressionTypeList = trackSegment[0].SelectNodes(xmlStyle.VideoCompressionTypeKey, _nsmgr);
+                        if (mediaCompressionTypeList.Count != 0)
                         {
-                            if ((MediaCompressionTypeList[0].InnerText == "AVCI50" || MediaCompressionTypeList[0].InnerText == "AVCI100") && inProgress && useFakeDurationForGrowingFiles)
+                            if ((mediaCompressionTypeList[0].InnerText == "AVCI50" || mediaCompressionTypeList[0].InnerText == "AVCI100") && inProgress && useFakeDurationForGrowingFiles)
                             {
                                 addFakeDuration = true;
                             }
-                            else if ((MediaCompressionTypeList[0].InnerText == "DVCPROHD" || MediaCompressionTypeList[0].InnerText == "DVCPROHD") && inProgress && useFakeDurationForGrowingFiles)
+                            else if ((mediaCompressionTypeList[0].InnerText == "DVCPROHD" || mediaCompressionTypeList[0].InnerText == "DVCPROHD") && inProgress && useFakeDurationForGrowingFiles)
                             {
                                 addFakeDuration = true;
                             }
@@ -931,8 +931,8 @@ namespace IxmeZo.Seltaro.QtCreator
                                                     }
                                                     videoTrackDescription.SetPPerIPix(ndPFrames[0].InnerText);
                                                     videoTrackDescription.SetBPerIPPix(ndBFrames[0].InnerText);
-                                                    uint ndBitRate1 = System.Convert.ToUInt32(ndBitRate[0].InnerText);
-                                                    videoTrackDescription.SetBitRate(ndBitRate1);
+                                                    uint mpegBitRate = System.Convert.ToUInt32(ndBitRate[0].InnerText);
+                                                    videoTrackDescription.SetBitRate(mpegBitRate);
                                                     if (videoTrackDescription.GetIPerGop() == 1
                                                         && videoTrackDescription.GetPPerIPix() == 0
                                                         && videoTrackDescription.GetBPerIPPix() == 0
@@ -1013,8 +1013,8 @@ namespace IxmeZo.Seltaro.QtCreator
                                                 case "ProRes":
                                                     videoTrackDescription.SetMediaType("prores");
                                                     videoTrackDescription.SetAspectRatio("9x16");
-                                                    uint proResBitRate1 = System.Convert.ToUInt32(ndBitRate[0].InnerText);
-                                                    videoTrackDescription.SetBitRate(proResBitRate1);
+                                                    uint auroraProResBitRate = System.Convert.ToUInt32(ndBitRate[0].InnerText);
+                                                    videoTrackDescription.SetBitRate(auroraProResBitRate);
                                                     if (ndFormat[0].InnerText.Contains("Format1080"))
                                                     {
                                                         videoTrackDescription.SetPictureWidth(1920);

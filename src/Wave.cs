@@ -17,7 +17,7 @@ namespace IxmeZo.Seltaro.QtCreator {
         /// <summary>
         /// Class constructor
         /// </summary>
-        /// <param name="type">Wave type (definited by apple.  i.e. "ipcm")</param>
+        /// <param name="type">Wave type (defined by Apple.  i.e. "ipcm")</param>
         public Wave(string type) : this(type, true) {}
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace IxmeZo.Seltaro.QtCreator {
         /// <summary>
         /// Class constructor
         /// </summary>
-        /// <param name="type">Wave type (definited by apple.  i.e. "ipcm")</param>
+        /// <param name="type">Wave type (defined by Apple.  i.e. "ipcm")</param>
         /// <param name="little">Little endian or big endian</param>
         public Wave(string type, bool little) {
             // The atom name is always "wave", whatever type string is passed.
