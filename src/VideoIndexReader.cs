@@ -80,8 +80,6 @@ namespace IxmeZo.Seltaro.QtCreator
             if (MediaType == MediaType.MPEG_HD_MEDIA ||
                 MediaType == MediaType.MPEG_SD_VID_50HZ_MEDIA ||
                 MediaType == MediaType.MPEG_SD_VID_59_94HZ_MEDIA ||
-                MediaType == MediaType.MPEG_SD_VID_59_94HZ_MEDIA ||
-                MediaType == MediaType.MPEG_SD_VID_50HZ_MEDIA ||
                 MediaType == MediaType.MPEG1_SD_VID_50HZ_MEDIA ||
                 MediaType == MediaType.MPEG1_SD_VID_59_94HZ_MEDIA ||
                 MediaType == MediaType.PRORES_VID_MEDIA)

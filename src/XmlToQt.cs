@@ -417,7 +417,7 @@ namespace IxmeZo.Seltaro.QtCreator
                             {
                                 addFakeDuration = true;
                             }
-                            else if ((mediaCompressionTypeList[0].InnerText == "DVCPROHD" || mediaCompressionTypeList[0].InnerText == "DVCPROHD") && inProgress && useFakeDurationForGrowingFiles)
+                            else if (mediaCompressionTypeList[0].InnerText == "DVCPROHD" && inProgress && useFakeDurationForGrowingFiles)
                             {
                                 addFakeDuration = true;
                             }
