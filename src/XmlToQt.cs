@@ -1159,22 +1159,22 @@ namespace IxmeZo.Seltaro.QtCreator
 
             tmpStr = folderName.Replace('/', '\\');
 
-            int len = 0;
+            int pos = 0;
             if (movieStyle == MovieStyle.AuroraStyle || movieStyle == MovieStyle.SummitStyle)
             {
-                len = tmpStr.LastIndexOf('\\');
-                if (len < 0)
+                pos = tmpStr.LastIndexOf('\\');
+                if (pos < 0)
                 {
                     return null;
                 }
-                len++;
-                String tmpName = folderName.Substring(len);
-                len = tmpName.LastIndexOf(".");
-                if (len < 0)
+                pos++;
+                String tmpName = folderName.Substring(pos);
+                pos = tmpName.LastIndexOf(".");
+                if (pos < 0)
                 {
                     return null;
                 }
-                tmpName = tmpName.Substring(0, len);
+                tmpName = tmpName.Substring(0, pos);
                 movName = String.Format("{0}\\{1}.mov", tmpStr, tmpName);
             }
             else if (movieStyle == MovieStyle.UnknownStyle)
@@ -1183,20 +1183,20 @@ namespace IxmeZo.Seltaro.QtCreator
                 String drive = null;
                 String main = null;
                 String sub = null;
-                len = tmpStr.IndexOf('\\', startIdx);
-                if (len < 0)
+                pos = tmpStr.IndexOf('\\', startIdx);
+                if (pos < 0)
                 {
                     return null;
                 }
-                drive = tmpStr.Substring(startIdx, len);
-                startIdx = len + 1;
-                len = tmpStr.IndexOf('\\', startIdx);
-                if (len < 0)
+                drive = tmpStr.Substring(startIdx, pos);
+                startIdx = pos + 1;
+                pos = tmpStr.IndexOf('\\', startIdx);
+                if (pos < 0)
                 {
                     return null;
                 }
-                main = tmpStr.Substring(startIdx, len - startIdx);
-                startIdx = len + 1;
+                main = tmpStr.Substring(startIdx, pos - startIdx);
+                startIdx = pos + 1;
                 sub = tmpStr.Substring(startIdx);
                 movName = String.Format("{0}\\Assets\\{1}\\{2}\\{2}.mov", drive, main, sub);
             }
